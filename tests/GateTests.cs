@@ -147,6 +147,7 @@ public class ServerTests
     [Fact]
     public void Server_refuses_over_the_network_and_lets_a_matching_client_join()
     {
+        _ = Host.Port;
         GatePlugin.Blocked.Value = "com.jotunn.jotunn: test";
         Host.Join();
         GatePlugin.Blocked.Value = "";
@@ -217,6 +218,7 @@ public class ClientTests
     [Fact]
     public void Client_sends_its_list_and_keeps_the_refusal()
     {
+        _ = Host.Port;
         GateNet.PendingText = null;
         GatePlugin.Blocked.Value = "com.jotunn.jotunn: test";
         Host.Join();
@@ -228,6 +230,7 @@ public class ClientTests
     [Fact]
     public void Client_waits_for_a_late_answer_when_the_connection_ends_first()
     {
+        _ = Host.Port;
         GateNet.PendingRefusal = null;
         GatePlugin.Blocked.Value = "com.jotunn.jotunn: test";
         Host.Join(c => c.Disconnect(c.m_peers[0]));
