@@ -39,7 +39,6 @@ namespace BepInEx
 
     public abstract class BaseUnityPlugin
     {
-        public PluginInfo Info { get; internal set; }
         protected ManualLogSource Logger { get; }
         public ConfigFile Config { get; }
 
@@ -54,8 +53,6 @@ namespace BepInEx
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
     }
 }
 
@@ -79,7 +76,7 @@ namespace BepInEx.Bootstrap
                 {
                     var md = t.GetCustomAttribute<BepInPlugin>();
                     if (md == null || PluginInfos.ContainsKey(md.GUID)) continue;
-                    var info = new PluginInfo { Metadata = md, Location = dll };
+                    var info = new PluginInfo { Metadata = md };
                     PluginInfos[md.GUID] = info;
                     found.Add((t, info));
                 }
@@ -88,8 +85,6 @@ namespace BepInEx.Bootstrap
             {
                 log.LogInfo("Loading [" + info.Metadata.Name + " " + info.Metadata.Version + "]");
                 var p = (BaseUnityPlugin)Activator.CreateInstance(type, true);
-                p.Info = info;
-                info.Instance = p;
                 type.GetMethod("Awake", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(p, null);
             }
         }
@@ -200,6 +195,6 @@ namespace BepInEx.Configuration
             File.WriteAllLines(ConfigFilePath, w);
         }
 
-        static string Text(object v) => Convert.ToString(v, CultureInfo.InvariantCulture)?.ToLowerInvariant() is string s && v is bool ? s : Convert.ToString(v, CultureInfo.InvariantCulture);
+        static string Text(object v) => v is bool b ? (b ? "true" : "false") : Convert.ToString(v, CultureInfo.InvariantCulture);
     }
 }

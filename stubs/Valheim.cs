@@ -77,14 +77,11 @@ public class ZPackage
 
     public void Write(string v) => _writer.Write(v ?? "");
     public void Write(int v) => _writer.Write(v);
-    public void Write(bool v) => _writer.Write(v);
     public void Write(ZPackage v) { byte[] a = v.GetArray(); _writer.Write(a.Length); _writer.Write(a); }
     public string ReadString() => _reader.ReadString();
     public int ReadInt() => _reader.ReadInt32();
-    public bool ReadBool() => _reader.ReadBoolean();
     public ZPackage ReadPackage() => new ZPackage(_reader.ReadBytes(_reader.ReadInt32()));
     public byte[] GetArray() => _stream.ToArray();
-    public void SetPos(int pos) => _stream.Position = pos;
 }
 
 /// <summary>One TCP connection; a reader thread queues whole packages until the main loop takes them.</summary>
@@ -154,14 +151,13 @@ public class ZRpc
             {
                 case ZPackage z: p.Write(z); break;
                 case int i: p.Write(i); break;
-                case bool b: p.Write(b); break;
                 default: p.Write(o.ToString()); break;
             }
         _socket.Send(p);
     }
 
     static object Read(ZPackage p, Type t)
-        => t == typeof(ZPackage) ? p.ReadPackage() : t == typeof(int) ? p.ReadInt() : t == typeof(bool) ? (object)p.ReadBool() : p.ReadString();
+        => t == typeof(ZPackage) ? p.ReadPackage() : t == typeof(int) ? (object)p.ReadInt() : p.ReadString();
 
     /// <summary>Runs the handlers of every package received so far.</summary>
     public void Update()
