@@ -244,9 +244,7 @@ public class ClientTests
     {
         _ = Host.Port;
         GatePlugin.Enabled.Value = false;
-        var client = new ZNet(false, Host.Root);
-        client.Connect("127.0.0.1", Host.Port, "Steam_off");
-        for (int i = 0; i < 300 && ZNet.GetConnectionStatus() == ZNet.ConnectionStatus.Connecting; i++) { Host.Server.Update(); client.Update(); Thread.Sleep(10); }
+        Host.Join();
         GatePlugin.Enabled.Value = true;
         Assert.Equal(ZNet.ConnectionStatus.Connected, ZNet.GetConnectionStatus());
         Host.Server.Disconnect(Host.Server.m_peers[0]);
