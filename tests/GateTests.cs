@@ -273,7 +273,7 @@ public class UiTests
         var menu = new FejdStartup();
         GateNet.PendingText = "LORROLIN list";
         menu.m_connectionFailedError.text = "Disconnected by another mod";
-        Harmony_Postfix(menu);
+        RunPanelPostfix(menu);
         Assert.StartsWith("LORROLIN list\n\n<size=80%>", menu.m_connectionFailedError.text);
         Assert.Contains("Disconnected by another mod", menu.m_connectionFailedError.text);
         Assert.True(menu.m_connectionFailedError.rectTransform.sizeDelta.y > 60f);
@@ -282,8 +282,8 @@ public class UiTests
         Assert.DoesNotContain("LORROLIN", menu.m_connectionFailedError.text);
     }
 
-    // the game's own call with Gate's list pending but no refusal object
-    static void Harmony_Postfix(FejdStartup menu)
+    // GateUi's postfix alone, on text another mod set, with Gate's list pending but no refusal object
+    static void RunPanelPostfix(FejdStartup menu)
     {
         typeof(GateUi).GetMethod("ShowConnectError", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).Invoke(null, new object[] { menu });
     }
